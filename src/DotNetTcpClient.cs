@@ -426,7 +426,6 @@ namespace LanriTec {
                         case (int) SocketError.ProtocolNotSupported:
                         case (int) SocketError.ProtocolOption:
                         case (int) SocketError.ProtocolType:
-                        case (int) SocketError.ProviderNotFound:
                         case (int) SocketError.SocketNotSupported:
                         case (int) SocketError.SystemNotReady:
                         case (int) SocketError.TimedOut:
