@@ -385,7 +385,7 @@ namespace LanriTec {
                     // Stream errors wrap the SocketException, so the error code is taken from the
                     // inner exception. Codes not listed fall through to the same generic handling
                     // as the long list.
-                    switch ((e.InnerException as SocketException)?.ErrorCode) {
+                    switch ((int?) (e.InnerException as SocketException)?.SocketErrorCode) {
                         case (int) SocketError.ConnectionAborted:
                         case (int) SocketError.ConnectionReset:
                             return BrokenRemotely();
@@ -554,7 +554,7 @@ namespace LanriTec {
                 return;
             }
             catch (Exception e) {
-                switch ((e.InnerException as SocketException)?.ErrorCode) {
+                switch ((int?) (e.InnerException as SocketException)?.SocketErrorCode) {
                     // A reset or abort during a send is left for the read loop to detect and
                     // reconnect, so no error status is set here.
                     case (int) SocketError.ConnectionAborted:
