@@ -17,6 +17,7 @@ namespace LanriTec.Tests {
         private static readonly TimeSpan Timeout = TimeSpan.FromSeconds(15);
         private readonly TcpListener _listener = new(IPAddress.Loopback, 0);
         private readonly List<DotNetTcpClient> _clients = new();
+        private readonly List<TcpClient> _peers = new();
 
         public DotNetTcpClientTests() {
             _listener.Start();
@@ -24,6 +25,7 @@ namespace LanriTec.Tests {
 
         public void Dispose() {
             foreach (var client in _clients) client.Disconnect();
+            foreach (var peer in _peers) peer.Dispose();
             _listener.Stop();
         }
 
@@ -37,6 +39,18 @@ namespace LanriTec.Tests {
             return (client, new Recorder(client));
         }
 
+        /// <summary>
+        /// A client connected to the test listener, with its recorded events and the accepted peer.
+        /// </summary>
+        private async Task<(DotNetTcpClient, Recorder, TcpClient)> ConnectedClient(string ipAddress, string hostname = "") {
+            var (client, events) = NewClient(ipAddress, hostname, PortOf(_listener));
+            client.Connect();
+            var peer = await Accept(_listener);
+            _peers.Add(peer);
+            events.WaitForConnections(1);
+            return (client, events, peer);
+        }
+
         private static Task<TcpClient> Accept(TcpListener listener) => listener.AcceptTcpClientAsync().WaitAsync(Timeout);
 
         private static async Task<byte[]> Read(TcpClient peer, int count) {
@@ -47,10 +61,7 @@ namespace LanriTec.Tests {
 
         [Fact]
         public async Task ConnectsByIpAddressAndReceivesData() {
-            var (client, events) = NewClient("127.0.0.1", "", PortOf(_listener));
-            client.Connect();
-            using var peer = await Accept(_listener);
-            events.WaitForConnections(1);
+            var (client, events, peer) = await ConnectedClient("127.0.0.1");
 
             var sent = new byte[] {0x01, 0x41, 0x0A, 0xFF};
             await peer.GetStream().WriteAsync(sent);
@@ -68,22 +79,16 @@ namespace LanriTec.Tests {
             Assert.Empty(idleEvents.Statuses);
             Assert.Equal("", idle.ErrorMessage);
 
-            idle.Connect();
-            using var peer = await Accept(_listener);
-            idleEvents.WaitForConnections(1);
-
-            idle.Send("h\u00e9!");
+            var (client, _, peer) = await ConnectedClient("127.0.0.1");
+            client.Send("h\u00e9!");
             Assert.Equal(new byte[] {0x68, 0xE9, 0x21}, await Read(peer, 3));
-            await idle.SendAsync(new byte[] {0x00, 0x0D, 0x80});
+            await client.SendAsync(new byte[] {0x00, 0x0D, 0x80});
             Assert.Equal(new byte[] {0x00, 0x0D, 0x80}, await Read(peer, 3));
         }
 
         [Fact]
         public async Task ConnectsByHostname() {
-            var (client, events) = NewClient("", "localhost", PortOf(_listener));
-            client.Connect();
-            using var peer = await Accept(_listener);
-            events.WaitForConnections(1);
+            var (client, events, _) = await ConnectedClient("", "localhost");
 
             Assert.Contains(ResolvingHostName, events.Statuses);
             Assert.Contains(ResolveComplete, events.Statuses);
@@ -137,10 +142,7 @@ namespace LanriTec.Tests {
 
         [Fact]
         public async Task DisconnectClosesTheConnectionWithoutReconnecting() {
-            var (client, events) = NewClient("127.0.0.1", "", PortOf(_listener));
-            client.Connect();
-            using var peer = await Accept(_listener);
-            events.WaitForConnections(1);
+            var (client, events, peer) = await ConnectedClient("127.0.0.1");
 
             await client.DisconnectAsync();
 
@@ -179,10 +181,7 @@ namespace LanriTec.Tests {
             var second = new TcpListener(IPAddress.Loopback, 0);
             second.Start();
             try {
-                var (client, events) = NewClient("127.0.0.1", "", PortOf(_listener));
-                client.Connect();
-                using var first = await Accept(_listener);
-                events.WaitForConnections(1);
+                var (client, events, _) = await ConnectedClient("127.0.0.1");
 
                 client.Port = PortOf(second);
                 using var peer = await Accept(second);
