@@ -274,6 +274,11 @@ namespace LanriTec {
                 catch (Exception e) {
                     ProcessConnectionError(e);
                 }
+                finally {
+                    // A failed, timed-out or cancelled attempt closes its socket, so a connect
+                    // that completes late leaves no open connection behind.
+                    if (!IsConnected || _tcpClient != tcpClient) tcpClient.Close();
+                }
 
                 var retryTimeInSeconds = GetRetryTimeInSeconds();
                 ClassLogger.Debug("[{Device}]: Retrying connection in {Seconds}s", this, retryTimeInSeconds);
@@ -483,6 +488,7 @@ namespace LanriTec {
             Status = StatusCodes.RemoteConnectionBroken;
             _connectionInProgress = false;
             IsConnected = false;
+            _tcpClient.Close();
 
             // This short pause keeps the reconnect from starting in the same instant the remote
             // side closed.
@@ -509,6 +515,7 @@ namespace LanriTec {
 
             ErrorMessage = e.Message;
             IsConnected = false;
+            _tcpClient.Close();
             Status = StatusCodes.Error;
           if (!_connectionInProgress) return false;
 

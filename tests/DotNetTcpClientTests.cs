@@ -153,6 +153,39 @@ namespace LanriTec.Tests {
             Assert.NotSame(reconnect, await Task.WhenAny(reconnect, Task.Delay(3000)));
         }
 
+        [Fact]
+        public async Task DisconnectWhileConnectingLeavesNoLateConnection() {
+            // A full accept queue holds connects back until it is drained. Then only the fillers
+            // may arrive, not the client's attempt that Disconnect cancelled.
+            var full = new TcpListener(IPAddress.Loopback, 0);
+            full.Start(1);
+            try {
+                var fillers = 0;
+                Task filled;
+                do {
+                    var filler = new TcpClient();
+                    _peers.Add(filler);
+                    fillers++;
+                    filled = filler.ConnectAsync(IPAddress.Loopback, PortOf(full));
+                } while (await Task.WhenAny(filled, Task.Delay(500)) == filled);
+                var (client, events) = NewClient("127.0.0.1", "", PortOf(full));
+                client.Connect();
+                events.WaitFor(() => events.Statuses.Contains(Connecting));
+                await client.DisconnectAsync();
+
+                var accepted = 0;
+                while (await Task.WhenAny(full.AcceptTcpClientAsync(), Task.Delay(4000)) is Task<TcpClient> peer) {
+                    _peers.Add(await peer);
+                    accepted++;
+                }
+                Assert.Equal(fillers, accepted);
+                Assert.Empty(events.Connections);
+            }
+            finally {
+                full.Stop();
+            }
+        }
+
         [Theory]
         [InlineData(false)]
         [InlineData(true)]
