@@ -77,7 +77,7 @@ namespace LanriTec {
 
         private ushort _port;
 
-      public DotNetTcpClient(DorrorelRemoteDeviceConfiguration.NetworkConfiguration config) {
+        public DotNetTcpClient(DorrorelRemoteDeviceConfiguration.NetworkConfiguration config) {
             Port = config.Port;
             IpAddress = config.IpAddress;
             Hostname = config.Hostname;
@@ -517,11 +517,11 @@ namespace LanriTec {
             IsConnected = false;
             _tcpClient.Close();
             Status = StatusCodes.Error;
-          if (!_connectionInProgress) return false;
+            if (!_connectionInProgress) return false;
 
-          // The flag is cleared so that the Connect call below passes the in-progress guard and
-          // starts a new retry cycle.
-          _connectionInProgress = false;
+            // The flag is cleared so that the Connect call below passes the in-progress guard and
+            // starts a new retry cycle.
+            _connectionInProgress = false;
             Connect();
 
             return false;
