@@ -359,7 +359,7 @@ namespace LanriTec {
         private void StartWaitingForData(Stream stream) {
             // Fire-and-forget. The loop runs on the thread pool until a read fails, the remote
             // side closes or IsConnected turns false.
-            var _ = Task.Run(async () => {
+            _ = Task.Run(async () => {
                 do {
                     if (!IsConnected) return;
                 } while (await ReadData(stream) && IsConnected);
