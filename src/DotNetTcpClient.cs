@@ -252,7 +252,7 @@ namespace LanriTec {
                     // status should be reported.
                     if (resultTask.IsCanceled) break;
                     if (resultTask.Exception != null)
-                        throw new Exception(resultTask.Exception?.InnerException?.Message ?? "Connection Error");
+                        throw new Exception(resultTask.Exception.InnerException?.Message ?? "Connection Error");
                     // Disconnect clears this flag, so a connect that completes after a disconnect
                     // must not be treated as a success.
                     if (!_connectionInProgress) break;
